@@ -1,0 +1,27 @@
+using System;
+using SiteRemoteNG.Framework.Communication.Net.Security;
+using System.Threading.Tasks;
+
+namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
+{
+    /// <summary>
+    /// Builds processors with no inner processors.
+    /// </summary>
+    public class MultiplexedHubClientProcessorFactory : IHubClientProcessorFactory<WebSocketBasedMultiplexedHubClient>
+    {
+        public IHubClientProcessor<WebSocketBasedMultiplexedHubClient> Create(WebSocketBasedMultiplexedHubClient client, ISecurityContext securityContext)
+        {
+            return new MultiplexedHubClientProcessor(securityContext,
+                client);
+        }
+
+        /// <summary>
+        /// Hub calls DestroyAsync during every close of a tracked processor; the exception thrown
+        /// here is caught and logged there.
+        /// </summary>
+        public Task DestroyAsync(IHubClientProcessor<WebSocketBasedMultiplexedHubClient> processor)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SiteRemoteNG.Framework.Diagnostic
+{
+    /// <summary>
+    /// Creates a logger by name.
+    /// </summary>
+    public interface ILoggerFactory
+    {
+        ILogger Create(string name);
+    }
+}
