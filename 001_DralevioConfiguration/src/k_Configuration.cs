@@ -21,6 +21,8 @@ namespace Dralevio.Configuration
 
         #endregion
 
+        private Dictionary<k_ConfigurationProperty, object> mk_Data;
+
         #region private methods:
 
         /// <summary>
@@ -48,7 +50,7 @@ namespace Dralevio.Configuration
                 if (ls_ParentKey.Length > 0)
                 {
                     k_PropertyState lk_Parent = GetPropertyState(ls_ParentKey);
-                    lk_Parent.ElementProcessor.SetPropertyValue(lk_Parent.Object, lk_State, lk_State.Object);
+                    lk_Parent.ElementProcessor.HandleObjectValue(lk_Parent.Object, lk_State, lk_State.Object);
                 }
             }
 
@@ -94,7 +96,7 @@ namespace Dralevio.Configuration
         }
 
 		/// <summary>
-		/// Replacing the dictionary drops every value stored through SetPropertyValue; declarations
+		/// Replacing the dictionary drops every value stored through HandleObjectValue; declarations
 		/// and the Source remain.
 		/// </summary>
 		public void ClearData()
@@ -234,7 +236,7 @@ namespace Dralevio.Configuration
         /// At the root, values are kept in mk_Data keyed by property instead of being set on an
         /// object; an existing key is overwritten.
         /// </summary>
-        internal override void SetPropertyValue(object ak_Element, k_PropertyState ak_State, object ak_Value)
+        internal override void HandleObjectValue(object ak_Element, k_PropertyState ak_State, object ak_Value)
         {
             mk_Data[ak_State.Property] = ak_Value;
         }
@@ -364,7 +366,7 @@ namespace Dralevio.Configuration
             {
                 k_PropertyState lk_Parent = GetPropertyState(ls_ParentKey);
                 // Keeps the parent object's member in step with the replaced element.
-                lk_Parent.ElementProcessor.SetPropertyValue(lk_Parent.Object, lk_State, ak_Element);
+                lk_Parent.ElementProcessor.HandleObjectValue(lk_Parent.Object, lk_State, ak_Element);
             }
         }
 

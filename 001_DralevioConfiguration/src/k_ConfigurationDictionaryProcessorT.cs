@@ -48,7 +48,7 @@ namespace Dralevio.Configuration
             // value's fields may appear directly inside the entry.
             mk_EntryProcessor.ForwardPropertyName = ms_ValueName;
             // Registered in advance so that Write uses this entry processor. During reading,
-            // CreatePropertyProcessor is overridden and builds a fresh one instead.
+            // InstantiateElementProcessor is overridden and builds a fresh one instead.
             mk_PropertyProcessors.Add(ms_ElementName, mk_EntryProcessor);
             
             //	The key value
@@ -73,7 +73,7 @@ namespace Dralevio.Configuration
         /// A fresh processor is built on every call, so each entry read starts with empty key and
         /// value states and no value from the previous entry is carried over.
         /// </summary>
-        internal override k_ConfigurationElementProcessor CreatePropertyProcessor(string as_PropertyName,
+        internal override k_ConfigurationElementProcessor InstantiateElementProcessor(string as_PropertyName,
             k_ConfigurationProperty ak_PropertyInfo)
         {
             k_ConfigurationElementProcessor loProcessor = new k_ConfigurationElementProcessor(null, null);
@@ -110,11 +110,11 @@ namespace Dralevio.Configuration
             if (!ak_PropertyInfo.IsConfigurationElement)
                 return loState;
 
-            loState.ElementProcessor = CreatePropertyProcessor(as_PropertyName, ak_PropertyInfo);
+            loState.ElementProcessor = InstantiateElementProcessor(as_PropertyName, ak_PropertyInfo);
             return loState;
         }
 
-        internal override void SetPropertyValue(object ak_Parent, k_PropertyState ak_PropertyState, object ak_Value)
+        internal override void HandleObjectValue(object ak_Parent, k_PropertyState ak_PropertyState, object ak_Value)
         {
             // Only the entry property may be set here, and its value is added to the parent
             // dictionary instead of being assigned.

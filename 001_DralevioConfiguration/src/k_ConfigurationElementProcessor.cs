@@ -126,7 +126,7 @@ namespace Dralevio.Configuration
 
         /// <summary>
         /// Returns null for plain value properties. The result is what IsConfigurationElement and
-        /// CreatePropertyProcessor depend on to decide between a nested processor and a scalar
+        /// InstantiateElementProcessor depend on to decide between a nested processor and a scalar
         /// read.
         /// </summary>
         public static Type GetConfigurationProcessorType(Type ak_PropertyType, Attribute[] ak_PropertyAttributes)
@@ -234,10 +234,10 @@ namespace Dralevio.Configuration
                     if ((loState == null) || !loState.IsSet)
                     {
                         loState = CreatePropertyState(loEntry.Key, loEntry.Value);
-                        // The default goes through SetPropertyValue, so the property counts as set
+                        // The default goes through HandleObjectValue, so the property counts as set
                         // and its setter runs even though the document did not contain it.
                         loState.Object = loEntry.Value.DefaultValue;
-                        SetPropertyValue(ak_Object, loState, loEntry.Value.DefaultValue);
+                        HandleObjectValue(ak_Object, loState, loEntry.Value.DefaultValue);
                     }
                 }
                 else if (loEntry.Value.IsRequired)
@@ -253,7 +253,7 @@ namespace Dralevio.Configuration
         /// One processor per property name, created through the constructor taking a Type and an
         /// object[], which every processor type must provide.
         /// </summary>
-        internal virtual k_ConfigurationElementProcessor CreatePropertyProcessor(string as_PropertyName,
+        internal virtual k_ConfigurationElementProcessor InstantiateElementProcessor(string as_PropertyName,
             k_ConfigurationProperty ak_PropertyInfo)
         {
             k_ConfigurationElementProcessor loProcessor;
@@ -296,7 +296,7 @@ namespace Dralevio.Configuration
             if (!ak_PropertyInfo.IsConfigurationElement)
                 return loState;
 
-            loState.ElementProcessor = CreatePropertyProcessor(as_PropertyName, ak_PropertyInfo);
+            loState.ElementProcessor = InstantiateElementProcessor(as_PropertyName, ak_PropertyInfo);
             return loState;
         }
 
@@ -347,7 +347,7 @@ namespace Dralevio.Configuration
                 else
                     ReadValue(ak_Reader, loPropInfo, ref loValue);
                 loState.Object = loValue;
-                SetPropertyValue(ak_Object, loState, loValue);
+                HandleObjectValue(ak_Object, loState, loValue);
                 return true;
             }
             if (ms_ForwardPropertyName != null)
@@ -378,7 +378,7 @@ namespace Dralevio.Configuration
                                                                          "\".", e);
                             }
                             loState.Object = loObject;
-                            SetPropertyValue(ak_Object, loState, loObject);
+                            HandleObjectValue(ak_Object, loState, loObject);
                         }
                     }
                     // The nested processor sees the same reader node, so it must recognise the
@@ -523,7 +523,7 @@ namespace Dralevio.Configuration
         /// IsSet is raised only after the setter succeeds. If the setter throws,
         /// CheckPropertyStates will still treat the property as unset.
         /// </summary>
-        internal virtual void SetPropertyValue(object ak_Parent, k_PropertyState ak_PropertyState, object ak_Value)
+        internal virtual void HandleObjectValue(object ak_Parent, k_PropertyState ak_PropertyState, object ak_Value)
         {
             object[] loParams = { ak_Value };
             ak_PropertyState.Property.SetMethod.Invoke(ak_Parent, loParams);
