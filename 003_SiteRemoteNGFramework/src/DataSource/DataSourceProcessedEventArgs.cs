@@ -14,9 +14,8 @@ namespace SiteRemoteNG.Framework.DataSource
 		public DataSourceProcessedEventArgs(IDataSource source, object responseData)
 		{
 			Requires.NotNull(source, nameof(source));
-			// The cast to dynamic makes the null check run on the boxed response value as an
-			// object.
-			Requires.NotNull((dynamic)responseData, nameof(responseData));
+			// The null check runs on the boxed response value as an object.
+			Requires.NotNull(responseData, nameof(responseData));
 
 			Source = source;
 			ResponseData = responseData;

@@ -19,7 +19,7 @@ namespace SiteRemoteNG.Framework.DataSource
     /// the bus, applies the reply and then waits as the sending policy says. A failure in one
     /// iteration is logged and delayed, so the loop goes on until the stop token is cancelled.
     /// </summary>
-    public abstract class DataSourceProcessor<TData, TResult> : ProcessorWithCancellationToken, IDataSourceRegistry<TData, TResult>
+    public abstract class DataSourceProcessor<TData, TResult> : ProcessorWithCancellationToken, IDataSourceRegistry<TData, TResult>, IEnumerable<IDataSource<TData, TResult>>
     {
         /// <summary>
         /// Shared across every closed generic type of this class, so message ids are unique per
@@ -122,10 +122,10 @@ namespace SiteRemoteNG.Framework.DataSource
 
             return new MessageRequest(
                 messageId: GetMessageId(),
-                hint: hint,
+                hintText: hint,
                 address: address,
                 target: target,
-                body: body);
+                content: body);
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace SiteRemoteNG.Framework.DataSource
             }
             catch (ServerException ex)
             {
-                Exception sourceException;
+                DataSourceException sourceException;
                 if (ex.Status == MessageResponseStatus.Busy)
                 {
                     sourceException = new SendingFailedException(sourceName, ex.Message, ex);

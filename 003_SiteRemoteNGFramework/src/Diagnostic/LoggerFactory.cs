@@ -36,7 +36,7 @@ namespace SiteRemoteNG.Framework.Diagnostic
             {
                 if (!cachedLoggers.TryGetValue(name, out WeakReference<Logger> wr) || !wr.TryGetTarget(out logger))
                 {
-                    logger = LogManager.GetLogger(name);
+                    logger = NLog.LogManager.GetLogger(name);
                     cachedLoggers[name] = new WeakReference<Logger>(logger);
                 }
             }

@@ -7,6 +7,7 @@ using System.ServiceProcess;
 
 using SiteRemoteNG.Framework.Diagnostic;
 using ILogger = SiteRemoteNG.Framework.Diagnostic.ILogger;
+using LogManager = NLog.LogManager;
 
 namespace SiteRemoteNG.Framework.Service
 {

@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.Threading.Tasks;
 
 using SiteRemoteNG.Framework.Diagnostic;
+using LogManager = NLog.LogManager;
 
 namespace SiteRemoteNG.Framework.Service
 {

@@ -4,8 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft;
 using SiteRemoteNG.Framework.Communication.Net.Security;
+using SiteRemoteNG.Framework.Communication.Web;
 using SiteRemoteNG.Framework.Diagnostic;
-using SiteRemoteNG.Framework.Diagnostic.Extensions;
 using SiteRemoteNG.Framework.Processing;
 using SiteRemoteNG.Framework.Serialization;
 
@@ -139,7 +139,7 @@ public class TargetDispatcher<TRequest, TResponse> : ProcessorWithCancellationTo
             {
                 state.State = customObjectCreator.CreateObject(context, message, signal);
             }
-            signal2 = await targetInfo.Target.HandleAsync(context, state, signal, stopCancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            signal2 = await ((dynamic)targetInfo.Target).HandleAsync(context, state, signal, stopCancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             string content = TextSerializer.Serialize(textSerializer, signal2);
             val = messageResponseFactory.Create(message, MessageResponseStatus.Ok, content);
             Log.Debug("Target '{0}' processed ({2}). Message: {1}", val.Target, val, targetInfo.Concurrency);

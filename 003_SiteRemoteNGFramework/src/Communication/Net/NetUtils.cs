@@ -1,5 +1,4 @@
 using SiteRemoteNG.Framework.Diagnostic;
-using SiteRemoteNG.Framework.Text;
 using System;
 using System.Net;
 using System.Net.Sockets;

@@ -1,3 +1,4 @@
+using Microsoft;
 using SiteRemoteNG.Framework.Diagnostic;
 using SiteRemoteNG.Framework.Serialization;
 using System;
@@ -163,13 +164,13 @@ namespace SiteRemoteNG.Framework.Communication.Net
             Requires.NotNull(serializer, nameof(serializer));
 
             request.ContentType = "text/json";
+            // CreateRequest set ContentLength to 0, so the body's length has to replace it before
+            // the body is written.
+            var body = Encoding.UTF8.GetBytes(serializer.Serialize(data));
+            request.ContentLength = body.Length;
             using (var requestStream = request.GetRequestStream())
-            using (var streamWriter = new StreamWriter(requestStream, Encoding.UTF8))
             {
-                serializer.Serialize(streamWriter, data);
-                // The writer is closed before the response is requested, so the whole body has
-                // been flushed to the request stream.
-                streamWriter.Close();
+                requestStream.Write(body, 0, body.Length);
             }
         }
 

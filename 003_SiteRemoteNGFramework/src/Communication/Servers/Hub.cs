@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SiteRemoteNG.Framework.Communication.Net.Security;
-using SiteRemoteNG.Framework.Collections;
 
 namespace SiteRemoteNG.Framework.Communication.Servers
 {

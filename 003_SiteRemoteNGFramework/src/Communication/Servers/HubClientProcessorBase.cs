@@ -107,7 +107,7 @@ namespace SiteRemoteNG.Framework.Communication.Servers {
             if (processors != null) {
                 // Stopping in reverse order lets later processors stop before the ones they were
                 // started after.
-                foreach (var i in processors.Reverse()) {
+                foreach (var i in Enumerable.Reverse(processors)) {
                     Log.Trace("Stopping {0}", i.GetType().Name);
                     await i.StopAsync();
                 }

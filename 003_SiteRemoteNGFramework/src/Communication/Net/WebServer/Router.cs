@@ -1,3 +1,4 @@
+using Microsoft;
 using SiteRemoteNG.Framework.Diagnostic;
 using System;
 using System.Collections.Generic;

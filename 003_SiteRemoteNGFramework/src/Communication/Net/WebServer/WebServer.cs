@@ -148,7 +148,7 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
 							Log.Warn("Failed to reserve processing for a request ({0}).", requestNr);
 						}
 					}
-                    catch (HttpListenerException)
+                    catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
                     {
                         // An exception after Stop ends the loop quietly; while still listening it
                         // is a real failure and propagates.

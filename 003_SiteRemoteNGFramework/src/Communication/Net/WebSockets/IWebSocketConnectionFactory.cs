@@ -7,6 +7,6 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebSockets
 	/// </summary>
 	public interface IWebSocketConnectionFactory<out TConnection>
 	{
-		TConnection Create(WebSocket webSocket);
+		TConnection Create(System.Net.WebSockets.WebSocket webSocket);
 	}
 }

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.VisualStudio.Threading;
 using SiteRemoteNG.Framework.Communication.Net.Security;
 using SiteRemoteNG.Framework.Diagnostic;
-using SiteRemoteNG.Framework.Extensions;
 using SiteRemoteNG.Framework.Processing;
 
 namespace SiteRemoteNG.Framework.Communication.Net.WebSockets {

@@ -84,6 +84,7 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
                 }
             }
 
+            await this.hubClient.CloseAsync();
             this.hubClient = null;
             var r =  Interlocked.Decrement(ref processorCount);
             Log.Info("Disposed. Connection count: {0}", r);
@@ -115,6 +116,8 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
                 IsRunning = true;
             }
 
+            hubClient.ClosedAsync += HubClient_ClosedAsync;
+
             Log.Trace("Starting machine processor {0}", ExecutionContext);
 
             if (processors != null)
@@ -142,6 +145,8 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
                     return;
                 IsRunning = false;
             }
+
+            hubClient.ClosedAsync -= HubClient_ClosedAsync;
             Log.Trace("Stopping MessageBus");
 
             Log.Trace("Stopping machine processor {0}", ExecutionContext);
@@ -156,6 +161,14 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
             }
 
             Log.Debug("Stopped machine processor {0}", ExecutionContext);
+        }
+
+        /// <summary>
+        /// Reports the lost link to FailedAsync subscribers, as HubClientProcessorBase does.
+        /// </summary>
+        private Task HubClient_ClosedAsync(IHubClient client)
+        {
+            return FailedAsync.SafeWhenInvokeAll(this);
         }
 
         private void ThrowIfDisposed()

@@ -15,13 +15,9 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
                 client);
         }
 
-        /// <summary>
-        /// Hub calls DestroyAsync during every close of a tracked processor; the exception thrown
-        /// here is caught and logged there.
-        /// </summary>
         public Task DestroyAsync(IHubClientProcessor<WebSocketBasedMultiplexedHubClient> processor)
         {
-            throw new NotImplementedException();
+            return processor.CloseAsync();
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace Dralevio.Common.Components
+{
+	public interface IServiceLocator
+	{
+		T GetService<T>();
+	}
+}

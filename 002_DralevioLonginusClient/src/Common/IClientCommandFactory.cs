@@ -1,0 +1,6 @@
+namespace Dralevio.Common
+{
+	public interface IClientCommandFactory
+	{
+	}
+}

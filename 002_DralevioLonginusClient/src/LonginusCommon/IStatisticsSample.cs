@@ -1,0 +1,10 @@
+using System;
+
+namespace Dralevio.Longinus.Common
+{
+	public interface IStatisticsSample<T>
+	{
+		DateTime UtcTimeStamp { get; }
+		T Value { get; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace Dralevio.Longinus.Common
+{
+	public interface IStreamData
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace Dralevio.Longinus.Common
+{
+	public interface IStreamDefinition
+	{
+		string Name { get; }
+		e_StatisticsValueType ValueType { get; }
+	}
+}
