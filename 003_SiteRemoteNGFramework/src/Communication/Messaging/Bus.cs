@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -158,9 +159,9 @@ namespace SiteRemoteNG.Framework.Communication.Messaging
             }
             finally
             {
-                // The slot is always freed. If the wait was left unfinished, it is cancelled so
-                // nothing stays pending.
-                this.sentMessages.TryRemove(message.Id, out messageBlock);
+                // The slot is always freed, unless a newer request with the same Id has taken it.
+                // If the wait was left unfinished, it is cancelled so nothing stays pending.
+                ((ICollection<KeyValuePair<int, TaskCompletionSource<TResponse>>>)this.sentMessages).Remove(new KeyValuePair<int, TaskCompletionSource<TResponse>>(message.Id, messageBlock));
                 if (messageBlock != null && !messageBlock.Task.IsCompleted)
                 {
                     // Operation was aborted

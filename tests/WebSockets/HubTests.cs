@@ -1,0 +1,209 @@
+using System;
+using System.Net;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using SiteRemoteNG.Framework.Communication.Messaging;
+using SiteRemoteNG.Framework.Communication.Net;
+using SiteRemoteNG.Framework.Communication.Net.Security;
+using SiteRemoteNG.Framework.Communication.Net.WebSockets;
+using SiteRemoteNG.Framework.Communication.Servers;
+using SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient;
+using SiteRemoteNG.Framework.Communication.Servers.SimpleClient;
+using SiteRemoteNG.Framework.Communication.Web;
+using SiteRemoteNG.Framework.Serialization;
+using Xunit;
+using WebSocket = SiteRemoteNG.Framework.Communication.Net.WebSockets.WebSocket;
+
+namespace Dralevio.Tests.WebSockets
+{
+    /// <summary>A client whose id is its Basic user name.</summary>
+    public class IdentifiedContext : NeutralSecurityContext, IIdentifable
+    {
+        public int ClientId { get; set; }
+    }
+
+    public class EchoTarget : ITarget<ISecurityContext, MessageContext, string, string>
+    {
+        public string Target => "echo";
+
+        public Task<string> HandleAsync(ISecurityContext context, MessageContext messageContext, string data, CancellationToken cancellationToken)
+            => Task.FromResult("pong:" + data);
+    }
+
+    /// <summary>Builds each client's processor: a target dispatcher over a message bus over the client's socket.</summary>
+    public class BusProcessorFactory : IHubClientProcessorFactory<WebSocketBasedHubClient>
+    {
+        public IHubClientProcessor<WebSocketBasedHubClient> Create(WebSocketBasedHubClient client, ISecurityContext context)
+        {
+            var json = JsonTextSerializer.CreateDefault();
+            var registry = new TargetRegistry();
+            registry.Register(new EchoTarget(), s => json.Deserialize<string>(s), 4);
+            var link = new WebSocketBasedSenderAndReceiver(context.LogFactory, client.WebSocket);
+            var bus = new MessageBus(context.LogFactory, link, link, HubTests.Serializer);
+            var dispatcher = new TargetDispatcher<MessageRequest, MessageResponse>(bus, json, context, new TargetSelectorByName(registry),
+                new MessageResponseFactory(), null, TaskScheduler.Default, null);
+            return new HubClientProcessorBase(context.LogFactory.Create("Test.Processor"), context, client, dispatcher, bus);
+        }
+
+        public Task DestroyAsync(IHubClientProcessor<WebSocketBasedHubClient> processor) => processor.CloseAsync();
+    }
+
+    public class HubTests
+    {
+        public static readonly MessageBinarySerializer<MessageRequest, MessageResponse> Serializer =
+            new MessageBinarySerializer<MessageRequest, MessageResponse>(JsonTextSerializer.CreateDefault());
+
+        private readonly int port = Ws.FreePort();
+        private readonly Channel<object> created = Channel.CreateUnbounded<object>();
+        private readonly Channel<object> closed = Channel.CreateUnbounded<object>();
+        private WebSocketServer<WebSocket> server;
+
+        private async Task<Hub<WebSocket, TClient>> StartHubAsync<TClient>(IHubClientProcessorFactory<TClient> processors, IHubClientFactory<WebSocket, TClient> clients)
+            where TClient : IHubClient
+        {
+            var policy = new TestPolicy(c => new IdentifiedContext
+            {
+                ClientId = int.Parse(CredentialsHelper.CreateUserCredentials((HttpListenerBasicIdentity)c.User.Identity).Name)
+            });
+            server = Ws.Server(port, policy);
+            var hub = new Hub<WebSocket, TClient>(server, processors, clients);
+            hub.ConnectionCreated += p => created.Writer.TryWrite(p);
+            hub.ConnectionClosed += p => closed.Writer.TryWrite(p);
+            await hub.StartAsync();
+            return hub;
+        }
+
+        private Task<Hub<WebSocket, WebSocketBasedHubClient>> StartHubAsync()
+            => StartHubAsync(new BusProcessorFactory(), new WebSocketBasedHubClientFactory());
+
+        private static Task<object> NextAsync(Channel<object> events) => events.Reader.ReadAsync().AsTask().WaitAsync(Ws.Timeout);
+
+        /// <summary>ConnectionCreated fires before the processor is registered and started; waits for the start too.</summary>
+        private async Task<IHubClientProcessor<TClient>> StartedAsync<TClient>() where TClient : IHubClient
+        {
+            var processor = (IHubClientProcessor<TClient>)await NextAsync(created);
+            Assert.True(SpinWait.SpinUntil(() => processor.IsRunning, Ws.Timeout));
+            return processor;
+        }
+
+        private static async Task AssertClosedByServerAsync(ClientWebSocket client)
+        {
+            Assert.Equal(WebSocketMessageType.Close, (await Ws.ReceiveAsync(client)).Type);
+        }
+
+        [Theory]
+        [InlineData("echo", MessageResponseStatus.Ok, "\"pong:ping\"")]
+        [InlineData("missing", MessageResponseStatus.NotFound, null)]
+        public async Task RequestGetsTheTargetsResponseOrNotFound(string target, MessageResponseStatus status, string content)
+        {
+            var hub = await StartHubAsync();
+            try
+            {
+                using var client = await Ws.ConnectAsync(port);
+                await StartedAsync<WebSocketBasedHubClient>();
+                var request = Serializer.Serialize(new MessageRequest(7, "hint", "", target, "\"ping\""));
+                await client.SendAsync(request, WebSocketMessageType.Binary, true, CancellationToken.None);
+
+                var response = Assert.IsType<MessageResponse>(Serializer.Deserialize(new ArraySegment<byte>((await Ws.ReceiveAsync(client)).Data)));
+                Assert.Equal(7, response.Id);
+                Assert.Equal(status, response.Status);
+                Assert.Equal(content, response.Content);
+            }
+            finally
+            {
+                await hub.CloseAsync();
+            }
+        }
+
+        [Fact]
+        public async Task DisconnectedClientsProcessorIsStoppedAndRemoved()
+        {
+            var hub = await StartHubAsync();
+            try
+            {
+                using (var client = await Ws.ConnectAsync(port, "5"))
+                {
+                    var processor = await StartedAsync<WebSocketBasedHubClient>();
+                    await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).WaitAsync(Ws.Timeout);
+                    Assert.Same(processor, await NextAsync(closed));
+                    Assert.False(processor.IsRunning);
+                }
+
+                // The id is free again: the same client is accepted, not refused as a duplicate.
+                using var again = await Ws.ConnectAsync(port, "5");
+                await StartedAsync<WebSocketBasedHubClient>();
+            }
+            finally
+            {
+                await hub.CloseAsync();
+            }
+        }
+
+        [Fact]
+        public async Task SecondConnectionWithSameIdClosesTheOldSessionAndIsRefused()
+        {
+            var hub = await StartHubAsync();
+            try
+            {
+                using var first = await Ws.ConnectAsync(port, "3");
+                var processor = await StartedAsync<WebSocketBasedHubClient>();
+                using var second = await Ws.ConnectAsync(port, "3");
+
+                await AssertClosedByServerAsync(first);
+                await AssertClosedByServerAsync(second);
+                Assert.Same(processor, await NextAsync(closed));
+                Assert.False(created.Reader.TryRead(out _));
+            }
+            finally
+            {
+                await hub.CloseAsync();
+            }
+        }
+
+        [Fact]
+        public async Task StoppingTheHubClosesEveryClient()
+        {
+            var hub = await StartHubAsync();
+            using var first = await Ws.ConnectAsync(port, "1");
+            using var second = await Ws.ConnectAsync(port, "2");
+            await StartedAsync<WebSocketBasedHubClient>();
+            await StartedAsync<WebSocketBasedHubClient>();
+
+            await hub.StopAsync().WaitAsync(Ws.Timeout);
+
+            await AssertClosedByServerAsync(first);
+            await AssertClosedByServerAsync(second);
+            await NextAsync(closed);
+            await NextAsync(closed);
+            await hub.CloseAsync();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task MultiplexedHubAcceptsAndClosesClients(bool clientLeaves)
+        {
+            var hub = await StartHubAsync(new MultiplexedHubClientProcessorFactory(), new MultiplexedHubClientFactory());
+            // A multiplexed processor with no inner processors reads nothing; reading here lets the peer's close be seen.
+            server.ConnectionAcceptedAsync += e => e.Connection.StartReceivingAsync();
+            using var client = await Ws.ConnectAsync(port, "4");
+            var processor = await StartedAsync<WebSocketBasedMultiplexedHubClient>();
+
+            if (clientLeaves)
+            {
+                await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).WaitAsync(Ws.Timeout);
+            }
+            else
+            {
+                await hub.StopAsync().WaitAsync(Ws.Timeout);
+                await AssertClosedByServerAsync(client);
+            }
+
+            Assert.Same(processor, await NextAsync(closed));
+            Assert.False(processor.IsRunning);
+            await hub.CloseAsync();
+        }
+    }
+}
