@@ -128,10 +128,6 @@ namespace SiteRemoteNG.Framework.Service
 			// Installer order matters: the ServiceProcessInstaller and ServiceInstallerEx
 			// properties read index 0 and index 1.
 			Installers.Add(serviceProcessInstaller);
-
-			var serviceInstaller = CreateServerInstallerEx();
-			Installers.Add(serviceInstaller);
-
 		}
 
 		protected ServiceInstallerEx CreateServerInstallerEx()
@@ -167,7 +163,20 @@ namespace SiteRemoteNG.Framework.Service
 		/// <summary>
 		/// Service installer of right type.
 		/// </summary>
-		protected ServiceInstallerEx ServiceInstallerEx => (ServiceInstallerEx)Installers[1];
+		protected ServiceInstallerEx ServiceInstallerEx
+		{
+			get
+			{
+				// Added on first use (OnBeforeInstall, OnBeforeUninstall), not in the constructor,
+				// where a subclass has not yet set the names CreateServerInstallerEx reads.
+				if (Installers.Count < 2)
+				{
+					Installers.Add(CreateServerInstallerEx());
+				}
+
+				return (ServiceInstallerEx)Installers[1];
+			}
+		}
 
 		/// <summary>
 		/// Service user.
@@ -264,7 +273,44 @@ namespace SiteRemoteNG.Framework.Service
 			base.OnBeforeUninstall(savedState);
 		}
 
+		/// <summary>
+		/// Mono's Installer.Install returns at once, so there the hooks and the nested installers run here in
+		/// .NET Framework's order; on Mono the nested installers throw, as it has no service control manager.
+		/// </summary>
+		public override void Install(IDictionary stateSaver)
+		{
+			if (System.Type.GetType("Mono.Runtime") == null)
+			{
+				base.Install(stateSaver);
+				return;
+			}
 
+			OnBeforeInstall(stateSaver);
+			foreach (System.Configuration.Install.Installer installer in Installers)
+			{
+				installer.Install(stateSaver);
+			}
+			OnAfterInstall(stateSaver);
+		}
+
+		/// <summary>
+		/// Mono's Installer.Uninstall returns at once as well; see <see cref="Install"/>.
+		/// </summary>
+		public override void Uninstall(IDictionary savedState)
+		{
+			if (System.Type.GetType("Mono.Runtime") == null)
+			{
+				base.Uninstall(savedState);
+				return;
+			}
+
+			OnBeforeUninstall(savedState);
+			for (int i = Installers.Count - 1; i >= 0; i--)
+			{
+				Installers[i].Uninstall(savedState);
+			}
+			OnAfterUninstall(savedState);
+		}
 
 		/// <summary>
 		/// Uninstalls service.
