@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using SiteRemoteNG.Framework.Communication.Net;
 using SiteRemoteNG.Framework.Communication.Net.WebServer;
@@ -60,9 +63,6 @@ namespace Dralevio.Tests.Framework
         {
             var request = WebRequest.CreateHttp(url + path);
             request.Method = method;
-            // Mono's listener closes a response twice when the framework disposes it after Close, and then
-            // writes a stray empty reply on a kept-alive connection; one connection per request avoids that.
-            request.KeepAlive = false;
             HttpWebResponse response;
             try
             {
@@ -87,6 +87,33 @@ namespace Dralevio.Tests.Framework
         public async Task RouterAnswersByPathAndMethod(string method, string path, HttpStatusCode status, string body)
         {
             Assert.Equal((status, body), await FetchAsync(method, path));
+        }
+
+        [Fact]
+        public void KeptAliveConnectionGetsOneReplyPerRequest()
+        {
+            using (var client = new TcpClient("127.0.0.1", new Uri(url).Port) { ReceiveTimeout = 10000 })
+            {
+                var stream = client.GetStream();
+                var replies = new StringBuilder();
+                var buffer = new byte[4096];
+                foreach (var (path, connection) in new[] { ("items/1/parts/2", "keep-alive"), ("items/1", "close") })
+                {
+                    var request = Encoding.ASCII.GetBytes("GET /" + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: " + connection + "\r\n\r\n");
+                    stream.Write(request, 0, request.Length);
+                    // The first reply ends with its last, empty chunk; the second with the connection.
+                    int read;
+                    do
+                    {
+                        read = stream.Read(buffer, 0, buffer.Length);
+                        replies.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                    }
+                    while (read > 0 && (connection == "close" || !replies.ToString().EndsWith("\r\n0\r\n\r\n")));
+                }
+                var statuses = Regex.Matches(replies.ToString(), @"HTTP/1\.1 (\d+)").Cast<Match>().Select(m => m.Groups[1].Value);
+                Assert.Equal(new[] { "200", "404" }, statuses);
+                Assert.Contains("not found", replies.ToString());
+            }
         }
 
 #if NETCOREAPP

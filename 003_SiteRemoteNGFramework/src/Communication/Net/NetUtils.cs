@@ -17,12 +17,13 @@ namespace SiteRemoteNG.Framework.Communication.Net
         }
 
         /// <summary>
-        /// The response and its stream are closed whatever the outcome, so the context cannot be
-        /// answered again after this call.
+        /// The response stream is closed whatever the outcome, and the response once answered, so the
+        /// context cannot be answered again after this call. The response is not disposed after its
+        /// Close, which would write a second, empty reply on a kept-alive connection.
         /// </summary>
         public static async Task RespondAsync(this HttpListenerContext context, HttpStatusCode statusCode, string message = null, string messageType = "text/plain")
         {
-            using (var response = context.Response)
+            var response = context.Response;
             using (var output = response.OutputStream)
             {
                 response.StatusCode = (int)statusCode;
