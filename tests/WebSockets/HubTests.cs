@@ -186,8 +186,6 @@ namespace Dralevio.Tests.WebSockets
         public async Task MultiplexedHubAcceptsAndClosesClients(bool clientLeaves)
         {
             var hub = await StartHubAsync(new MultiplexedHubClientProcessorFactory(), new MultiplexedHubClientFactory());
-            // A multiplexed processor with no inner processors reads nothing; reading here lets the peer's close be seen.
-            server.ConnectionAcceptedAsync += e => e.Connection.StartReceivingAsync();
             using var client = await Ws.ConnectAsync(port, "4");
             var processor = await StartedAsync<WebSocketBasedMultiplexedHubClient>();
 
@@ -203,6 +201,12 @@ namespace Dralevio.Tests.WebSockets
 
             Assert.Same(processor, await NextAsync(closed));
             Assert.False(processor.IsRunning);
+            if (clientLeaves)
+            {
+                // The id is free again: the same client is accepted, not refused as a duplicate.
+                using var again = await Ws.ConnectAsync(port, "4");
+                await StartedAsync<WebSocketBasedMultiplexedHubClient>();
+            }
             await hub.CloseAsync();
         }
     }

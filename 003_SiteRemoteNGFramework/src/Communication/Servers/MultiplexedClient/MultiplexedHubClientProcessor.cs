@@ -130,6 +130,7 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
             }
 
             Log.Trace("Starting MessageBus");
+            await hubClient.StartReceivingAsync();
 
             Log.Trace("Started machine processor {0}", ExecutionContext);
         }

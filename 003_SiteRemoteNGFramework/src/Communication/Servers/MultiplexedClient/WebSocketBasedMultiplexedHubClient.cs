@@ -23,6 +23,14 @@ namespace SiteRemoteNG.Framework.Communication.Servers.MultiplexedClient
 
         public event Func<IHubClient, Task> ClosedAsync;
 
+        /// <summary>
+        /// Starts reading the socket, so that the peer's close raises ClosedAsync.
+        /// </summary>
+        public Task StartReceivingAsync()
+        {
+            return webSocket.StartReceivingAsync();
+        }
+
         public Task CloseAsync()
         {
             var socket = webSocket;
