@@ -9,9 +9,11 @@ namespace NsqSharp
     {
         private static readonly Dictionary<string, Dictionary<string, BlockingCollection<byte[]>>> topics =
             new Dictionary<string, Dictionary<string, BlockingCollection<byte[]>>>();
+        private static readonly Dictionary<string, List<byte[]>> waiting = new Dictionary<string, List<byte[]>>();
 
         /// <summary>
-        /// Queue of a channel of a topic, made on first use; the consumers of a channel share it.
+        /// Queue of a channel of a topic, made on first use; the consumers of a channel share it. The
+        /// first channel of a topic gets what was published to it before.
         /// </summary>
         public static BlockingCollection<byte[]> GetChannel(string topic, string channel)
         {
@@ -24,13 +26,19 @@ namespace NsqSharp
                 if (!channels.TryGetValue(channel, out var queue))
                 {
                     channels[channel] = queue = new BlockingCollection<byte[]>();
+                    if (waiting.TryGetValue(topic, out var bodies))
+                    {
+                        waiting.Remove(topic);
+                        bodies.ForEach(queue.Add);
+                    }
                 }
                 return queue;
             }
         }
 
         /// <summary>
-        /// Puts the message once into every channel of the topic.
+        /// Puts a copy of the message once into every channel of the topic, or keeps it until the
+        /// topic has a channel.
         /// </summary>
         public static void Publish(string topic, byte[] body)
         {
@@ -40,8 +48,16 @@ namespace NsqSharp
                 {
                     foreach (var queue in channels.Values)
                     {
-                        queue.Add(body);
+                        queue.Add((byte[])body.Clone());
                     }
+                }
+                else
+                {
+                    if (!waiting.TryGetValue(topic, out var bodies))
+                    {
+                        waiting[topic] = bodies = new List<byte[]>();
+                    }
+                    bodies.Add((byte[])body.Clone());
                 }
             }
         }
