@@ -462,7 +462,7 @@ namespace Dralevio.Longinus.Client.Net.Tcp
 					{
 						mk_Socket.Shutdown(SocketShutdown.Both);
 					}
-					mk_Socket.Close(ar_Timeout.Seconds);
+					mk_Socket.Close((int)ar_Timeout.TotalSeconds);
 				}
 				catch
 				{

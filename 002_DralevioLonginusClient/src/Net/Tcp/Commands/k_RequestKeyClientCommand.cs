@@ -15,7 +15,7 @@ namespace Dralevio.Longinus.Client.Net.Tcp.Commands
         public bool SignatureValid { get { return _bSignatureValid; } }
         public override void CompleteResponse ()
         {
-            base.CompleteRequest();
+            base.CompleteResponse();
             int l_iKeyBlobLen = XmlConvert.ToInt32(mk_Response.Header["publickey-length"]);
             int l_iSgnatureLen = XmlConvert.ToInt32(mk_Response.Header["signature-length"]);
 
