@@ -10,8 +10,8 @@ namespace Dralevio.Configuration
     public class k_ConfigurationElementProcessor
     {
         /// <summary>
-        /// Reflection results are cached per element type for the whole process, so every processor
-        /// built for the same type shares one dictionary instance. The cache is a plain Dictionary
+        /// Reflection results are cached per element type for the whole process, and every processor
+        /// built for the same type copies one dictionary instance. The cache is a plain Dictionary
         /// with no locking.
         /// </summary>
         private static readonly Dictionary<Type, Dictionary<string, k_ConfigurationProperty>>
@@ -19,9 +19,8 @@ namespace Dralevio.Configuration
                 new Dictionary<Type, Dictionary<string, k_ConfigurationProperty>>();
 
         /// <summary>
-        /// Starts as the shared cached dictionary from GetClassProperties, so AddProperty or
-        /// SetProperty on a base processor also changes it for every other processor of the same
-        /// type.
+        /// Starts as a copy of the cached dictionary from GetClassProperties, so AddProperty or
+        /// SetProperty on one processor leaves every other processor of the same type alone.
         /// </summary>
         protected Dictionary<string, k_ConfigurationProperty> mk_Properties;
         protected Dictionary<string, k_ConfigurationElementProcessor> mk_PropertyProcessors;
@@ -33,7 +32,7 @@ namespace Dralevio.Configuration
             if (ak_ElementType == null)
                 mk_Properties = new Dictionary<string, k_ConfigurationProperty>();
             else
-                mk_Properties = GetClassProperties(ak_ElementType);
+                mk_Properties = new Dictionary<string, k_ConfigurationProperty>(GetClassProperties(ak_ElementType));
             k_ConfigurationProperty loKCP;
             // A property registered under the empty name becomes the forward target, so child
             // elements that match no named property are handed to that property's object.

@@ -94,6 +94,9 @@ namespace Dralevio.Tests.Configuration
 			k_Server lk_Server = lk_Config.GetElement<k_Server>("Server");
 			AssertServer(lk_Server);
 			Assert.Same(lk_Server.Backup, lk_Config.GetElement<k_Endpoint>("Server/Backup"));
+			// Redeclaring a member under this configuration's element leaves other configurations of its type alone.
+			lk_Config.AddElementDeclaration("Server/Backup", typeof(k_Server));
+			AssertServer(Config(new k_XmlElementReader(Xml(ms_ServerXml))).GetElement<k_Server>("Server"));
 		}
 
 		[Theory]
