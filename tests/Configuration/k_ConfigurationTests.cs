@@ -125,7 +125,8 @@ namespace Dralevio.Tests.Configuration
 			k_ConfigurationSource lk_Source = new k_ConfigurationSource();
 			k_Configuration lk_Config = new k_Configuration { Source = lk_Source };
 			k_XmlElementReader lk_High = new k_XmlElementReader(Xml("<Server Host='high'/>"));
-			k_XmlElementReader lk_Low = new k_XmlElementReader(Xml("<Server Host='low'/><Endpoint Address='a' Port='3'/>"));
+			// The unknown self-closing last child of Server is skipped without ending the reading early.
+			k_XmlElementReader lk_Low = new k_XmlElementReader(Xml("<Server Host='low'><Note/></Server><Endpoint Address='a' Port='3'/>"));
 			lk_Source.AddReader(lk_High, true, 2);
 			lk_Source.AddReader(lk_Low, true, 1);
 			lk_Config.AddElementDeclaration("Server", typeof(k_Server));

@@ -319,6 +319,7 @@ namespace Dralevio.Configuration.ReaderWriter
 				return MoveToNext();
 
 			mk_Reader.Skip();
+			mb_WasEmpty = false;			// The skipped element's pending end is skipped with it
 
 			// Moves past nodes this reader does not report, such as comments and whitespace.
 			while (mk_Reader.NodeType != XmlNodeType.Element &&
