@@ -549,17 +549,19 @@ namespace Dralevio.Configuration
         }
 
         /// <summary>
-        /// The stored state is dropped together with the definition, so a later property with the
-        /// same name starts unset.
+        /// The stored state and nested processor are dropped together with the definition, so a
+        /// later property with the same name starts unset, with a processor for its own type.
         /// </summary>
         public bool RemoveProperty(string as_Name)
         {
             bool lbRemovedState = mk_PropertyStates.Remove(as_Name);
+            mk_PropertyProcessors.Remove(as_Name);
             return mk_Properties.Remove(as_Name);
         }
 
         public void SetProperty(string as_Name, k_ConfigurationProperty ak_ConfigurationProperty)
         {
+            RemoveProperty(as_Name);
             mk_Properties[as_Name] = ak_ConfigurationProperty;
         }
         /// <summary>
@@ -568,6 +570,7 @@ namespace Dralevio.Configuration
         /// </summary>
         public void SetProperty(string as_Name, k_ConfigurationProperty ak_ConfigurationProperty, object ak_Object)
         {
+            RemoveProperty(as_Name);
             mk_Properties[as_Name] = ak_ConfigurationProperty;
             k_PropertyState loPropState = CreatePropertyState(as_Name, ak_ConfigurationProperty);
             loPropState.Object = ak_Object;
