@@ -513,7 +513,7 @@ namespace Dralevio.Configuration
                 if (loObject != null)
                 {
                     k_PropertyState loPropState = CreatePropertyState(loEntry.Key, loEntry.Value);
-                    loPropState.ElementProcessor.RecursivelyCreateProcessors(loPropState.Object);
+                    loPropState.ElementProcessor.RecursivelyCreateProcessors(loObject);
                 }
             }
         }
