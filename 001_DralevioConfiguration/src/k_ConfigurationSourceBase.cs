@@ -121,9 +121,8 @@ namespace Dralevio.Configuration
 		/// call from here on.</param>
 		protected virtual void RemoveReader(IConfigurationElementReader ak_Reader)
 		{
-			// -1 marks "not found"; a reader actually registered under priority -1 is therefore
-			// never removed by this method.
-			int i_Key = -1;
+			// null marks "not found", so a reader under any priority, -1 included, is removed.
+			int? i_Key = null;
 
 			foreach (KeyValuePair<int, k_ReaderInfo> kp_Entry in mk_ReaderInfos)
 			{
@@ -135,8 +134,8 @@ namespace Dralevio.Configuration
 				}
 			}
 
-			if (i_Key != -1)
-				mk_ReaderInfos.Remove(i_Key);
+			if (i_Key != null)
+				mk_ReaderInfos.Remove(i_Key.Value);
 		}
 
 		/// <summary>
