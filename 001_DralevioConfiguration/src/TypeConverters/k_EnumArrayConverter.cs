@@ -68,7 +68,8 @@ namespace Dralevio.Configuration.TypeConverters
 			if (ak_DestinationType == null)
 				throw new ArgumentNullException("destinationType");
 
-			// Only arrays of T turn into text; anything else goes to the base converter.
+			// Only arrays of T turn into text or an instance descriptor; anything else goes to the
+			// base converter.
 			if (ak_DestinationType == typeof(string) && ak_Value is T[])
 			{
 				// create string representation
@@ -79,6 +80,10 @@ namespace Dralevio.Configuration.TypeConverters
 
 				return String.Join(",", ae_EnumStrings);
 			}
+			// Described as a copy of the array, which a serializer can build anew.
+			if (ak_DestinationType == typeof(System.ComponentModel.Design.Serialization.InstanceDescriptor) && ak_Value is T[])
+				return new System.ComponentModel.Design.Serialization.InstanceDescriptor(
+					typeof(Enumerable).GetMethod("ToArray").MakeGenericMethod(typeof(T)), new object[] { ak_Value });
 
 			// else
 			return base.ConvertTo(ak_Context, ak_Culture, ak_Value, ak_DestinationType);
