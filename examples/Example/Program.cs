@@ -37,7 +37,7 @@ namespace Example
 
         protected override Task ProcessCmdLine(string cmd)
         {
-            // null is the end of the input, which the console loop passes on like any other line.
+            // The console loop ends at the end of the input, so null comes only from another caller.
             var words = cmd?.Split(' ');
             if (words == null)
             {

@@ -104,8 +104,10 @@ namespace Dralevio.Tests.Service
             }
         }
 
-        [Fact]
-        public void ConsoleLoopServesLogsInStopsStartsAndExits()
+        [Theory]
+        [InlineData("exit")]
+        [InlineData(null)] // the end of the input
+        public void ConsoleLoopServesLogsInStopsStartsAndExits(string last)
         {
             var output = new StringWriter();
             var oldIn = Console.In;
@@ -116,7 +118,7 @@ namespace Dralevio.Tests.Service
                 .Then(() => WaitFor(output, "login refused: 401 login refused"), "login alice secret")
                 .Then(() => WaitFor(output, "login succeeded: alice"), "stop")
                 .Then(() => Assert.Throws<WebException>(() => Get("status")), "start")
-                .Then(() => Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Assert.Throws<WebException>(() => Get("nope")).Response).StatusCode), "exit"));
+                .Then(() => Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Assert.Throws<WebException>(() => Get("nope")).Response).StatusCode), last));
             try
             {
                 Assert.Equal(0, new TestProgram(settingsFile).Start("-console"));

@@ -27,7 +27,7 @@ namespace SiteRemoteNG.Framework.Service
 
         /// <summary>
         /// Console mode starts the service in-process, then reads commands from standard input
-        /// until "exit" or "quit" stops it and returns 0.
+        /// until "exit", "quit" or the end of the input stops it and returns 0.
         /// </summary>
         protected int ConsoleMain(LogLevel logLevel)
         {
@@ -41,6 +41,7 @@ namespace SiteRemoteNG.Framework.Service
 
                 switch (line)
                 {
+                    case null:
                     case "exit":
                     case "quit":
                         ((IService)Service).Stop();
