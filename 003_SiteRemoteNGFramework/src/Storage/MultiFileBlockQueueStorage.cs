@@ -390,7 +390,7 @@ namespace SiteRemoteNG.Framework.Storage
 		private bool ReadProps(string fileName, out uint first, out uint last)
 		{
 			Microsoft.Requires.NotNullOrEmpty(fileName, "fileName");
-			// Defaults of 1..1 apply whenever false is returned or an exception is thrown.
+			// Defaults of 1..1 apply when the file is missing or empty, or reading it throws.
 			last = first = 1;
 
 			if (!File.Exists(fileName))
@@ -441,12 +441,12 @@ namespace SiteRemoteNG.Framework.Storage
 			catch (SerializationException)
 			{
 				Log.Error("Failed to read file '{0}'. Invalid format.", fileName);
-				throw;
+				return false;
 			}
 			catch (Exception)
 			{
 				File.Delete(fileName);
-				throw;
+				return false;
 			}
 		}
 

@@ -28,6 +28,8 @@ namespace Dralevio.Tests.Framework
             Assert.Equal(new[] { "a", "b", "c" }, queue.Peek(3, out version));
             queue.Einqueue("f");
 
+            // A props file cut short or out of range gives way to its backup.
+            File.WriteAllText(Path.Combine(folder, "prop.dat"), "{\"First\":1,");
             queue = Open();
             Assert.Equal(6, queue.Count);
             Assert.Equal(new[] { "a", "b", "c" }, queue.Peek(3, out var again));
@@ -36,6 +38,7 @@ namespace Dralevio.Tests.Framework
             Assert.Equal(3, queue.Remove(version));
             Assert.Equal(3, queue.Count);
 
+            File.WriteAllText(Path.Combine(folder, "prop.dat"), "{\"First\":5,\"Last\":1}");
             queue = Open();
             Assert.Equal(3, queue.Count);
             Assert.Equal(new[] { "d", "e", "f" }, queue.Peek(10, out version));
