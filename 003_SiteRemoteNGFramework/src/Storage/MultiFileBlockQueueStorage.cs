@@ -191,7 +191,7 @@ namespace SiteRemoteNG.Framework.Storage
 							break;
 						}
 
-						currentBlockCount = 0;
+						currentBlockCount = newItems.Length;
 						break;
 					}
 				}
@@ -416,6 +416,8 @@ namespace SiteRemoteNG.Framework.Storage
 						File.Delete(fileName);
 						return false;
 					}
+
+					break;
 				}
 				catch (IOException ex)
 				{
