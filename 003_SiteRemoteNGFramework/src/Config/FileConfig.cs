@@ -48,7 +48,7 @@ namespace SiteRemoteNG.Framework.Config
             var contents = JsonConvert.SerializeObject(config, Formatting.Indented);
 
             // The parent directory is created first; WriteAllText then replaces any existing file.
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
             File.WriteAllText(fileName, contents);
         }
     }

@@ -14,6 +14,7 @@ namespace Dralevio.Tests.Framework
         public void Dispose()
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            File.Delete(Path.GetFileName(folder) + ".json");
         }
 
         private MultiFileBlockQueueStorage<string> Open() => new MultiFileBlockQueueStorage<string>(2, 100, folder, JsonTextSerializer.CreateDefault());
@@ -52,10 +53,12 @@ namespace Dralevio.Tests.Framework
             public int Port { get; set; }
         }
 
-        [Fact]
-        public void FileConfigSavesAndReads()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // a file of the current folder
+        public void FileConfigSavesAndReads(bool bareName)
         {
-            var config = new FileConfig<Settings>(Path.Combine(folder, "sub", "settings.json"));
+            var config = new FileConfig<Settings>(bareName ? Path.GetFileName(folder) + ".json" : Path.Combine(folder, "sub", "settings.json"));
             Assert.False(config.TryRead(out var missing));
             Assert.Null(missing);
 
