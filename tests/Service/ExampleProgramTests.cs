@@ -50,7 +50,11 @@ namespace Dralevio.Tests.Service
             {
             }
 
-            public int Start(string argument) => Run(LogLevel.Info, new[] { argument });
+            public dynamic Installer;
+
+            public int Start(params string[] arguments) => Run(LogLevel.Info, arguments);
+
+            protected override SiteRemoteNG.Framework.Service.IServiceInstaller CreateServiceInstaller(string[] arguments) => Installer = base.CreateServiceInstaller(arguments);
         }
 
         /// <summary>
@@ -150,6 +154,32 @@ namespace Dralevio.Tests.Service
                 process.WaitForExit();
                 Assert.Equal(255, process.ExitCode);
                 Assert.Contains("NotImplementedException", output);
+            }
+        }
+
+        private static void InstallAsBob()
+        {
+            var program = new TestProgram("unused");
+            program.Start("-install", "-user=bob", "-password=a=b");
+            dynamic installers = program.Installer.Installers;
+            AppDomain.CurrentDomain.SetData("service", $"{installers[1].ServiceName} {installers[0].Username} {installers[0].Password}");
+        }
+
+        [Fact]
+        public void InstallerGivesTheServiceItsNameUserAndPassword()
+        {
+            // The installer registers the entry assembly, which a domain has once it has run Example.exe.
+            string directory = AppDomain.CurrentDomain.BaseDirectory;
+            var domain = AppDomain.CreateDomain("Installer", null, new AppDomainSetup { ApplicationBase = directory });
+            try
+            {
+                Assert.Equal(-1, domain.ExecuteAssembly(Path.Combine(directory, "Example.exe"), new[] { "-install" }));
+                domain.DoCallBack(InstallAsBob);
+                Assert.Equal("Example bob a=b", domain.GetData("service"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
             }
         }
 

@@ -104,11 +104,11 @@ namespace SiteRemoteNG.Framework.Service
 			context.Parameters.Add("assemblypath", location);
 
 			// Starts at index 1, so arguments[0] is skipped. Each "-key=value" or "/key=value"
-			// becomes a lowercase key. A bare flag gets an empty value, and text after a second
-			// '=' is dropped. Parameters.Add throws on a repeated key.
+			// becomes a lowercase key. A bare flag gets an empty value, and a value may hold '='.
+			// Parameters.Add throws on a repeated key.
 			for (int i = 1; i < arguments.Length; i++)
 			{
-				var bits = arguments[i].TrimStart('-', '/').Split('=');
+				var bits = arguments[i].TrimStart('-', '/').Split(new[] { '=' }, 2);
 				// param, value
 				var param = bits[0].ToLower();
 				var val = bits.Length > 1 ? bits[1] : string.Empty;
