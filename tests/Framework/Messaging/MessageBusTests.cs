@@ -185,7 +185,7 @@ namespace Dralevio.Tests.Framework
         private static Task StartDispatcherAsync(MessageBus server, IMessageResponseFactory<MessageRequest, MessageResponse> factory, EchoTarget target)
         {
             var registry = new TargetRegistry();
-            registry.Register(target, s => s, 1);
+            registry.Register(target, s => s, 2);
             return new TargetDispatcher<MessageRequest, MessageResponse>(
                 server, JsonTextSerializer.CreateDefault(), new NeutralSecurityContext(), new TargetSelectorByName(registry),
                 factory, null, TaskScheduler.Default, null).StartAsync();
@@ -227,7 +227,7 @@ namespace Dralevio.Tests.Framework
             var slow = new EchoTarget("slow");
             await StartDispatcherAsync(server, new MessageResponseFactory(() => "later"), slow);
 
-            // With maxConcurrency 1 a second concurrent request still runs; the third is over the limit.
+            // With maxConcurrency 2 two concurrent requests run; the third is over the limit.
             Task<MessageResponse>[] running = { client.SendAsync(new MessageRequest(1, null, null, "slow", "a")), client.SendAsync(new MessageRequest(2, null, null, "slow", "b")) };
             SpinWait.SpinUntil(() => Volatile.Read(ref slow.Entered) == 2, 5000);
             var busy = await Assert.ThrowsAsync<ServerException>(() => client.SendAsync(new MessageRequest(3, null, null, "slow", "c")));

@@ -27,10 +27,10 @@ namespace SiteRemoteNG.Framework.Communication.Messaging
         public Func<string, object> Deserializer { get; }
 
         /// <summary>
-        /// Busy only once the count exceeds the limit, so with maxConcurrency 2 a third concurrent
-        /// session makes it busy.
+        /// Busy once the count reaches the limit, so with maxConcurrency 2 a third concurrent
+        /// request is refused.
         /// </summary>
-        public bool IsBusy => concurrency > maxConcurrency;
+        public bool IsBusy => concurrency >= maxConcurrency;
 
         public int Concurrency => concurrency;
 
