@@ -101,8 +101,8 @@ public class TargetDispatcher<TRequest, TResponse> : ProcessorWithCancellationTo
             {
                 Log.Debug("Target '{0}' found.", message.Target);
                 // The session is created before scheduling and disposed only at the end of
-                // HandleMessageAsync, after the reply is sent. If the scheduled task is canceled
-                // before it starts, the session is never disposed.
+                // HandleMessageAsync, after the reply is sent. The task is scheduled without the stop
+                // token, so a stop before it starts still runs it and disposes the session.
                 IDisposable session = targetInfo.CreateSession();
                 // StartNew with an async lambda returns a Task<Task>; the bus awaits only the
                 // outer task, which finishes at the handler's first await, so the bus is not held
@@ -110,7 +110,7 @@ public class TargetDispatcher<TRequest, TResponse> : ProcessorWithCancellationTo
                 return Task.Factory.StartNew(async delegate
                 {
                     await HandleMessageAsync(ExecutionContext, message, targetInfo, session, base.StopCancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                }, base.StopCancellationToken, TaskCreationOptions.None, scheduler);
+                }, CancellationToken.None, TaskCreationOptions.None, scheduler);
             }
             val = messageResponseFactory.Create(message, MessageResponseStatus.Busy);
             Log.Info("Target '{0}' is busy. Delaying is {1}. Reply with: {2}", message.Target, DateTimeOffset.UtcNow - message.ReceivedDate.AddSeconds(10.0), val);
