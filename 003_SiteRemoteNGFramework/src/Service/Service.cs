@@ -94,6 +94,8 @@ namespace SiteRemoteNG.Framework.Service
 			// call virtual method override
 			ExecuteStop();
 
+			// OnStart subscribes again through ConfigureLogLogger.
+			LogManager.ConfigurationReloaded -= NLogConfigurationReloadedHandler;
 			running = false;
 
 			Log.Info(@"Service stopped");
@@ -127,8 +129,7 @@ namespace SiteRemoteNG.Framework.Service
 			// set default handler
 			NLogConfigurationReloadedHandler(this, null);
 			// Runs the handler once now, then again after each NLog reload, because a reload would
-			// otherwise drop the console and event log targets added here. Each OnStart subscribes
-			// again, so a restart adds another handler.
+			// otherwise drop the console and event log targets added here. OnStop unsubscribes it.
 			LogManager.ConfigurationReloaded += NLogConfigurationReloadedHandler;
 		}
 
