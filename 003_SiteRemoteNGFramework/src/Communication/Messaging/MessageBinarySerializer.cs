@@ -177,10 +177,6 @@ namespace SiteRemoteNG.Framework.Communication.Messaging
 
             string target = message.Target;
             string address = message.Address;
-            // Target and address are cleared so the text serializer does not write them into the
-            // body; they are put back before returning.
-            message.Target = null;
-            message.Address = null;
 
             // Example: target "svc" with address "a" gives "svc\na\0", 6 bytes in the target slot.
             string targetAndAddressesBuff = CombineAddressLine(target, address) + AddressTerminator;
@@ -191,7 +187,20 @@ namespace SiteRemoteNG.Framework.Communication.Messaging
 
             bool isTypeResponse = message is MessageResponse;
 
-            string encodedMessageBuff = textSerializer.Serialize(message);
+            // Target and address are cleared so the text serializer does not write them into the
+            // body; they are put back right after, even when it throws.
+            message.Target = null;
+            message.Address = null;
+            string encodedMessageBuff;
+            try
+            {
+                encodedMessageBuff = textSerializer.Serialize(message);
+            }
+            finally
+            {
+                message.Target = target;
+                message.Address = address;
+            }
             int encodedMessageByteCount = Encoder.GetByteCount(encodedMessageBuff);
 
             // Calc total message bytes
@@ -236,9 +245,6 @@ namespace SiteRemoteNG.Framework.Communication.Messaging
                 // Store the start offset so the content can be popped later.
                 offset += WriteInt(currentPos, messageBytes, offset);
             }
-
-            message.Target = target;
-            message.Address = address;
 
             return messageBytes;
         }
