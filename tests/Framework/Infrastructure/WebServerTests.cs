@@ -116,7 +116,6 @@ namespace Dralevio.Tests.Framework
             }
         }
 
-#if NETCOREAPP
         [Fact]
         public async Task RestApiUtilsGetsAndPostsJson()
         {
@@ -127,7 +126,6 @@ namespace Dralevio.Tests.Framework
             var echoed = await RestApiUtils.CallAsync<Item, Item>(url + "echo", "POST", null, json, new Item { Id = "9", Part = "p" });
             Assert.Equal(("9", "p"), (echoed.Id, echoed.Part));
         }
-#endif
 
         [Fact]
         public async Task RestApiUtilsRejectsNon200Reply()

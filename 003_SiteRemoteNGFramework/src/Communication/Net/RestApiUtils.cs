@@ -43,10 +43,10 @@ namespace SiteRemoteNG.Framework.Communication.Net
             Requires.NotNullOrEmpty(url, nameof(url));
             using (var response = await PerformRequestAsync(url, method, credentials, null, serializer, data).ConfigureAwait(false))
             {
-                // Only a content type of exactly "application/json" or "text/json" is accepted; a
-                // value with a charset suffix such as "application/json; charset=utf-8" fails the
-                // equality and throws.
-                if (response.ContentType == "application/json" || response.ContentType == "text/json")
+                // The media type has to be "application/json" or "text/json"; a parameter after it,
+                // such as "; charset=utf-8", is allowed.
+                var mediaType = response.ContentType.Split(';')[0].Trim();
+                if (mediaType == "application/json" || mediaType == "text/json")
                 {
                     using (var responseStream = response.GetResponseStream())
                     using (var textReader = new StreamReader(responseStream, Encoding.UTF8))
@@ -186,8 +186,8 @@ namespace SiteRemoteNG.Framework.Communication.Net
             request.Credentials = credentials;
             request.Method = method;
             request.KeepAlive = true;
-            // ContentLength starts at zero for bodiless requests; writing a body through
-            // GetRequestStream with this length set may conflict with it.
+            // ContentLength starts at zero for bodiless requests; AddDataToRequest replaces it with
+            // the length of the body it writes.
             request.ContentLength = 0;
 
             if (headers != null)
