@@ -97,7 +97,10 @@ namespace SiteRemoteNG.Framework.Communication.Net
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Log.Info("failed request to '{1}' with a status code {0}.", response.StatusCode, url);
-                throw new Exception(string.Format("Call to '{0} failed. Http Response: {1}.", url, response.StatusCode.ToString()));
+                using (response)
+                {
+                    throw new Exception(string.Format("Call to '{0} failed. Http Response: {1}.", url, response.StatusCode.ToString()));
+                }
             }
 
             return response;
@@ -118,7 +121,10 @@ namespace SiteRemoteNG.Framework.Communication.Net
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Log.Info("failed request to '{1}' with a status code {0}.", response.StatusCode, url);
-                throw new Exception(string.Format("Call to '{0} failed. Http Response: {1}.", url, response.StatusCode.ToString()));
+                using (response)
+                {
+                    throw new Exception(string.Format("Call to '{0} failed. Http Response: {1}.", url, response.StatusCode.ToString()));
+                }
             }
             return response;
         }
