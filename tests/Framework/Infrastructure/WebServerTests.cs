@@ -116,6 +116,33 @@ namespace Dralevio.Tests.Framework
             }
         }
 
+        /// <summary>Restarts the server with one slot and takes it with an echo whose body is held back.</summary>
+        private async Task<TcpClient> HoldTheOnlySlotAsync(int concurrencyTimeoutInMs)
+        {
+            await server.StopAsync();
+            server.Start(1, concurrencyTimeoutInMs);
+            var port = new Uri(url).Port;
+            var client = new TcpClient("127.0.0.1", port);
+            var head = Encoding.ASCII.GetBytes("POST /echo HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\nContent-Length: 4\r\n\r\n");
+            await client.GetStream().WriteAsync(head, 0, head.Length);
+            await Task.Delay(300);
+            return client;
+        }
+
+        [Fact]
+        public async Task StopWhileARequestWaitsForASlotEndsTheServer()
+        {
+            using (await HoldTheOnlySlotAsync(-1))
+            {
+                // A second request waits for the slot when the server is stopped.
+                var waiting = FetchAsync("GET", "items/1/parts/2");
+                await Task.Delay(300);
+                var stop = server.StopAsync();
+                Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(5000)));
+                await stop;
+            }
+        }
+
         [Fact]
         public async Task RestApiUtilsGetsAndPostsJson()
         {

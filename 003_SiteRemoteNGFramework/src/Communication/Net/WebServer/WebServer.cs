@@ -148,11 +148,12 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
 							Log.Warn("Failed to reserve processing for a request ({0}).", requestNr);
 						}
 					}
-                    catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException)
+                    catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is OperationCanceledException)
                     {
-                        // An exception after Stop ends the loop quietly; while still listening it
-                        // is a real failure and propagates.
-                        if (listener.IsListening)
+                        // An exception after Stop, or the wait for a slot cancelled by StopAsync, ends
+                        // the loop quietly; while still listening otherwise it is a real failure and
+                        // propagates.
+                        if (listener.IsListening && !cancellationToken.IsCancellationRequested)
                         {
                             throw;
                         }
