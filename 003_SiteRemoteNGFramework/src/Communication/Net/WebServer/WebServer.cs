@@ -159,24 +159,24 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
                         }
                     }
                 }
-            }
 
-			// After the loop exits, waits for requests already running so StopAsync returns only
-			// once they have finished.
-			var aggregTask = Task.WhenAll(runningRequests.ToArray());
-			try
-			{
-				await aggregTask.ConfigureAwait(false);
-			}
-			catch (Exception)
-			{
-				// The aggregate exception lists every failed request, not just the first one await
-				// rethrows.
-				foreach (var e in aggregTask.Exception.InnerExceptions)
+				// After the loop exits, waits for requests already running so StopAsync returns only
+				// once they have finished; the semaphore they release is disposed after them.
+				var aggregTask = Task.WhenAll(runningRequests.ToArray());
+				try
 				{
-					Log.Warn(e, "Failed to process requests. Exception: {0}.", e.Message);
+					await aggregTask.ConfigureAwait(false);
 				}
-			}
+				catch (Exception)
+				{
+					// The aggregate exception lists every failed request, not just the first one await
+					// rethrows; it is null when requests were only cancelled before they started.
+					foreach (var e in aggregTask.Exception?.InnerExceptions ?? Enumerable.Empty<Exception>())
+					{
+						Log.Warn(e, "Failed to process requests. Exception: {0}.", e.Message);
+					}
+				}
+            }
         }
 
         private Task QueueRequestForProcessingAsync(
