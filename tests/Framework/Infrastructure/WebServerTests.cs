@@ -130,6 +130,17 @@ namespace Dralevio.Tests.Framework
         }
 
         [Fact]
+        public async Task RequestFindingNoFreeSlotInTimeIsRefused()
+        {
+            using (await HoldTheOnlySlotAsync(200))
+            {
+                var refused = FetchAsync("GET", "items/1/parts/2");
+                Assert.Same(refused, await Task.WhenAny(refused, Task.Delay(5000)));
+                Assert.Equal((HttpStatusCode.ServiceUnavailable, "service unavailable"), await refused);
+            }
+        }
+
+        [Fact]
         public async Task StopWhileARequestWaitsForASlotEndsTheServer()
         {
             using (await HoldTheOnlySlotAsync(-1))

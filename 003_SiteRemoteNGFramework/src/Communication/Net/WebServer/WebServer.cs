@@ -133,8 +133,8 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
 		                // wait for the number of current requests to fall below max concurrent,
 		                // also make sure to stop when cancellation is requested
 		                bool conReceived=await semaphore.WaitAsync(concurrencyTimeoutInMs, cancellationToken).ConfigureAwait(false);
-		                // With a finite timeout the wait can fail; the request is then only logged
-		                // and never answered.
+		                // With a finite timeout the wait can fail; the request is then logged and
+		                // refused with 503, without the loop waiting for that reply to be written.
 		                if (conReceived)
 		                {
 							// aquired a semaphore, clean up some not needed requests
@@ -146,6 +146,7 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
 						else
 						{
 							Log.Warn("Failed to reserve processing for a request ({0}).", requestNr);
+							_ = NetUtils.RespondAsync(listenerContext, HttpStatusCode.ServiceUnavailable, "service unavailable", "text/plain");
 						}
 					}
                     catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is OperationCanceledException)
