@@ -5,7 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using NLog.Config;
+using NLog.Targets;
 using SiteRemoteNG.Framework.Communication.Net;
 using SiteRemoteNG.Framework.Communication.Net.WebServer;
 using SiteRemoteNG.Framework.Serialization;
@@ -13,6 +16,7 @@ using Xunit;
 
 namespace Dralevio.Tests.Framework
 {
+    [Collection("NLogConfiguration")]
     public class WebServerTests : IDisposable
     {
         private readonly WebServer server;
@@ -32,6 +36,11 @@ namespace Dralevio.Tests.Framework
                 }));
                 router.AddHandler("GET", "/boom", (Action<HttpListenerContext>)(c => throw new InvalidOperationException("boom")));
                 router.AddHandler("GET", "/created", (Func<HttpListenerContext, Task>)(c => c.RespondAsync(HttpStatusCode.Created)));
+                router.AddHandler("GET", "/late-boom", (Func<HttpListenerContext, Task>)(async c =>
+                {
+                    await c.RespondAsync(HttpStatusCode.OK, "done");
+                    throw new InvalidOperationException("late boom");
+                }));
             }
         }
 
@@ -113,6 +122,25 @@ namespace Dralevio.Tests.Framework
                 var statuses = Regex.Matches(replies.ToString(), @"HTTP/1\.1 (\d+)").Cast<Match>().Select(m => m.Groups[1].Value);
                 Assert.Equal(new[] { "200", "404" }, statuses);
                 Assert.Contains("not found", replies.ToString());
+            }
+        }
+
+        [Fact]
+        public async Task FailureAfterTheReplyIsLogged()
+        {
+            // The router's 500 reply to the handler's exception fails on the closed response.
+            var memory = new MemoryTarget { Layout = "${logger}|${level}" };
+            var cfg = new LoggingConfiguration();
+            cfg.AddRule(NLog.LogLevel.Warn, NLog.LogLevel.Fatal, memory);
+            NLog.LogManager.Configuration = cfg;
+            try
+            {
+                Assert.Equal((HttpStatusCode.OK, "done"), await FetchAsync("GET", "late-boom"));
+                Assert.True(SpinWait.SpinUntil(() => memory.Logs.Contains("WebServer|Warn"), 5000));
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = null;
             }
         }
 

@@ -184,9 +184,18 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebServer
             HttpListenerContext context, SemaphoreSlim semaphore, CancellationToken cancellationToken)
         {
             // The continuation releases the semaphore whether processing succeeded or faulted, so
-            // a failing request never leaks a slot.
+            // a failing request never leaks a slot; a failure is logged and the response aborted,
+            // which closes its connection if no reply was closed yet.
             return Task.Run(() => ProcessRequestAsync(context)
-                .ContinueWith(t => semaphore.Release(), TaskScheduler.Default), cancellationToken);
+                .ContinueWith(t =>
+                {
+                    semaphore.Release();
+                    if (t.IsFaulted)
+                    {
+                        Log.Warn(t.Exception.InnerException, "Failed to process a request. Exception: {0}.", t.Exception.InnerException.Message);
+                        context.Response.Abort();
+                    }
+                }, TaskScheduler.Default), cancellationToken);
         }
 
         private async Task ProcessRequestAsync(HttpListenerContext context)
