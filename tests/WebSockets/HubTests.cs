@@ -50,6 +50,30 @@ namespace Dralevio.Tests.WebSockets
         public Task DestroyAsync(IHubClientProcessor<WebSocketBasedHubClient> processor) => processor.CloseAsync();
     }
 
+    /// <summary>Hands each connection the server accepts on to the hub without waiting for it, so the hub accepts them concurrently.</summary>
+    public class ConcurrentRelay : IConnectionServer<WebSocket>
+    {
+        private readonly WebSocketServer<WebSocket> server;
+
+        public ConcurrentRelay(WebSocketServer<WebSocket> server)
+        {
+            this.server = server;
+            server.ConnectionAcceptedAsync += e =>
+            {
+                _ = Task.Run(() => ConnectionAcceptedAsync(e));
+                return Task.CompletedTask;
+            };
+        }
+
+        public event Func<ConnectionAcceptedEventArgs<WebSocket>, Task> ConnectionAcceptedAsync;
+
+        public bool IsRunning => server.IsRunning;
+
+        public Task StartAsync() => server.StartAsync();
+
+        public Task StopAsync() => server.StopAsync();
+    }
+
     public class HubTests
     {
         public static readonly MessageBinarySerializer<MessageRequest, MessageResponse> Serializer =
@@ -60,7 +84,8 @@ namespace Dralevio.Tests.WebSockets
         private readonly Channel<object> closed = Channel.CreateUnbounded<object>();
         private WebSocketServer<WebSocket> server;
 
-        private async Task<Hub<WebSocket, TClient>> StartHubAsync<TClient>(IHubClientProcessorFactory<TClient> processors, IHubClientFactory<WebSocket, TClient> clients)
+        private async Task<Hub<WebSocket, TClient>> StartHubAsync<TClient>(IHubClientProcessorFactory<TClient> processors, IHubClientFactory<WebSocket, TClient> clients,
+                                                                           bool concurrent = false)
             where TClient : IHubClient
         {
             var policy = new TestPolicy(c => new IdentifiedContext
@@ -68,7 +93,7 @@ namespace Dralevio.Tests.WebSockets
                 ClientId = int.Parse(CredentialsHelper.CreateUserCredentials((HttpListenerBasicIdentity)c.User.Identity).Name)
             });
             server = Ws.Server(port, policy);
-            var hub = new Hub<WebSocket, TClient>(server, processors, clients);
+            var hub = new Hub<WebSocket, TClient>(concurrent ? new ConcurrentRelay(server) : server, processors, clients);
             hub.ConnectionCreated += p => created.Writer.TryWrite(p);
             hub.ConnectionClosed += p => closed.Writer.TryWrite(p);
             await hub.StartAsync();
@@ -159,6 +184,38 @@ namespace Dralevio.Tests.WebSockets
             finally
             {
                 await hub.CloseAsync();
+            }
+        }
+
+        [Fact]
+        public async Task ConcurrentConnectionsWithSameIdLeaveTheRegisteredSessionInPlace()
+        {
+            var hub = await StartHubAsync(new BusProcessorFactory(), new WebSocketBasedHubClientFactory(), concurrent: true);
+            // Both connections pass the duplicate check before either registers the id; the second to register is refused.
+            using var bothCreated = new CountdownEvent(2);
+            hub.ConnectionCreated += p =>
+            {
+                if (!bothCreated.IsSet)
+                {
+                    bothCreated.Signal();
+                    bothCreated.Wait(Ws.Timeout);
+                }
+            };
+            try
+            {
+                using var first = await Ws.ConnectAsync(port, "6");
+                using var second = await Ws.ConnectAsync(port, "6");
+                var refused = await NextAsync(closed);
+
+                // The id is still the registered session's: a third connection closes it and is refused.
+                using var third = await Ws.ConnectAsync(port, "6");
+                await AssertClosedByServerAsync(third);
+                Assert.NotSame(refused, await NextAsync(closed));
+            }
+            finally
+            {
+                await hub.CloseAsync();
+                await server.CloseAsync();
             }
         }
 

@@ -110,8 +110,9 @@ namespace SiteRemoteNG.Framework.Communication.Servers
                 Log.Info("Connection removed '{0}'.", clientProcessor);
 
                 // Only identified clients were put in client2Processor, so only they raise
-                // ClientDisconnecting and get removed from it.
-                if (context is IIdentifable identifable)
+                // ClientDisconnecting and get removed from it; one whose registration failed because
+                // its id was taken leaves the entry of the session holding that id.
+                if (context is IIdentifable identifable && client2Processor.TryGetValue(identifable.ClientId, out var registered) && registered == clientProcessor)
                 {
                     ((Action<ISecurityContext>)ClientDisconnecting).SafeInvoke(clientProcessor.ExecutionContext, this.Log);
                     Log.Info("Client log out '{0}'.", machineStr);
