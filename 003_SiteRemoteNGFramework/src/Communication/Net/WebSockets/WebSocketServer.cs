@@ -115,6 +115,11 @@ namespace SiteRemoteNG.Framework.Communication.Net.WebSockets {
                     // The status code and message come from the exception and are sent back as the
                     // response body.
                     await NetUtils.RespondAsync(context, e.StatusCode, e.Message, "text/plain").ConfigureAwait(false);
+                } catch (Exception) {
+                    // Any other failure, of the policy, the upgrade, the connection factory or a reply,
+                    // closes the connection, upgraded or not; the failure is then logged below.
+                    context.Response.Abort();
+                    throw;
                 }
             } catch (HttpListenerException e) {
                 if (e.ErrorCode == ERROR_OPERATION_ABORTED) {
